@@ -291,6 +291,29 @@ namespace IxleRia.Communicate
         protected int DefaultTimeout=200; // Default-Timeout beim Kommunikationssenden
         protected int syncRetries =10; //Anzahl der Retries für Synchrone Lesebefehle
 
+        /// <summary>
+        /// Telegrammlängen (Bytes auf der Leitung für Echo + Antwort, weniger 2)
+        /// </summary>
+        public enum RwLengthEnum
+        {
+            set_relais_led_C = 6,
+            set_offline_timer_C = 8,
+            read_transponder_C = 12,
+            read_eeeprom_C = 14,
+            write_eeprom_C = 14
+        }
+
+        /// <summary>
+        /// Kommandos der Endgeräte
+        /// </summary>
+        public enum RwCommandEnum
+        {
+            set_relais_led = 0x81,
+            set_offline_timer = 0x82,
+            read_eeeprom = 0x84,
+            write_eeprom = 0x85,
+            read_transponder = 0x88
+        }
 
         /// <summary>
         /// Konstruktor
@@ -739,7 +762,7 @@ namespace IxleRia.Communicate
             {
                 try
                 {
-                    RetVal= fenviTor.SendDataSync(this,ref rBuff,SendData,PhysicalAddress,msTimeoutValue, Length+2);
+                    RetVal= fenviTor.SendDataSync(this,out rBuff,SendData,PhysicalAddress,msTimeoutValue, Length+2);
                 }
                 catch(FenviTorConnectionLostException)
                 {

@@ -372,7 +372,7 @@ namespace IxleRia.Communicate
 					if(tries++ > 3)
 					{
 						throw new RwProtocolException(
-							RwProtocolResult.ChecksumError,
+							RwProtocolResult.RwProtocol_Checksum,
 							"\r\nTrData: " + HexString.ToHexString(RecData, '.') + "\r\n");
 					}
 				}
@@ -978,7 +978,7 @@ namespace IxleRia.Communicate
 						}
 						catch(RwProtocolException)
 						{
-							_e.Result = RwProtocolResult.ChecksumError;
+							_e.Result = RwProtocolResult.RwProtocol_Checksum;
 						}
 					}
 
