@@ -115,9 +115,8 @@ namespace IxleRia.Communicate
 				case 0x88: // read transponder
 					RwProtocol.PackTransponder(Transponder, false, false, Line, i);
 					break;
+				// any other command (0x03 reset, 0x82 set offline timer): acknowledged by the checksum alone
 			}
-
-			// any other command (0x03 reset, 0x82 set offline timer): acknowledged by the checksum alone
 
 			// checksum over every byte after '*', echo and answer
 			byte cs = 0;
