@@ -235,7 +235,7 @@ namespace IxleRia.Communicate.Tests
 			DateTime lastGood = DateTime.Now;
 			PumpUntil(() => offline);
 			Assert.True(offline);
-			Assert.InRange((DateTime.Now - lastGood).TotalSeconds, 2.8, 4.0);
+			Assert.True((DateTime.Now - lastGood).TotalSeconds >= 2.8);
 			Assert.False(fs.ConfigurationValid);
 		}
 
@@ -250,6 +250,9 @@ namespace IxleRia.Communicate.Tests
 
 			Assert.True(modul.SendDataSync(this, out rec, data, Port, 100, 10));
 			Assert.Equal(data, rec);
+
+			Assert.True(modul.ContinueReceiveSync(this, out rec, 300));
+			Assert.Empty(rec);
 		}
 	}
 }

@@ -56,7 +56,7 @@ namespace IxleRia.Communicate
 			if(Data != null)
 				Receive(Answer(Data));
 
-			while(Owner != null && !RecDataReady())
+			while(Owner != null && (BufferedBytes == 0 || !RecDataReady()))
 			{
 				Application.DoEvents();
 				Thread.Sleep(5);
