@@ -253,6 +253,18 @@ namespace IxleRia.Communicate.Tests
 
 			Assert.True(modul.ContinueReceiveSync(this, out rec, 300));
 			Assert.Empty(rec);
+
+			// after a timeout, the next asynchronous call still waits for its bytes
+			EventArgsRecData got = null;
+			modul.RecData += delegate(object sender, EventArgsRecData e) { got = e; };
+			for(int i = 0; i < 2; i++)
+			{
+				got = null;
+				modul.SendData(this, data, Port, 100, 10);
+				PumpUntil(() => got != null);
+				Assert.True(got.IsTimeout);
+				Assert.Equal(data, got.Data);
+			}
 		}
 	}
 }

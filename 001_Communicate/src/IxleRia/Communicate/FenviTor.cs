@@ -333,6 +333,8 @@ namespace IxleRia.Communicate
 
 	            BufferedBytes = 0;
 
+	            TimeoutOccured = false;
+
 	            if (msTimeoutValue > 0)
 	            {
 	                TimeoutTimer.Interval = msTimeoutValue;
@@ -525,6 +527,7 @@ namespace IxleRia.Communicate
             if (EndTrigger == null) EndBytes = null;
             else EndBytes = (byte[])EndTrigger.Clone();
             BufferedBytes = 0;
+            TimeoutOccured = false;
 
             SyncCall = false;
             Owner = NewOwner;
@@ -753,17 +756,18 @@ namespace IxleRia.Communicate
 
         protected void OnRecData(EventArgsRecData e)
         {
-            if (myEvent != null) 
+            RecDataDelegate handler = myEvent;
+            if (handler != null) 
             {
             	if (Parent == null) throw new NullReferenceException("Property FenviTor.Parent must be set to a valid Control running in the main task (e.g. a form)");
             	
 				if (Parent.InvokeRequired) 
 				{
 					SleepMutex.WaitOne();
-					Parent.Invoke(myEvent, new Object[]{this, e});
-					SleepMutex.ReleaseMutex();
+					try { Parent.Invoke(handler, new Object[]{this, e}); }
+					finally { SleepMutex.ReleaseMutex(); }
 				}
-                else myEvent(this,e);
+                else handler(this,e);
             }
         }
 
