@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using IxleRia.Communicate;
 using Xunit;
@@ -200,24 +201,32 @@ namespace IxleRia.Communicate.Tests
 		[Fact]
 		public void Async()
 		{
-			EventArgsRwFS00x7_ReadTransponderData read = null;
+			List<EventArgsRwFS00x7_ReadTransponderData> reads = new List<EventArgsRwFS00x7_ReadTransponderData>();
 			EventArgsRwFS00x7 set = null;
 			ModulStatusType status;
 
-			fs.ReadTransponderData += delegate(object sender, EventArgsRwFS00x7_ReadTransponderData e) { read = e; };
+			fs.ReadTransponderData += delegate(object sender, EventArgsRwFS00x7_ReadTransponderData e) { reads.Add(e); };
 			fs.SetRelaisLed += delegate(object sender, EventArgsRwFS00x7 e) { set = e; };
 			modul.Transponder = 0x0102030405;
 
 			fs.AsyncReadTransponderData(Port, Address);
-			PumpUntil(() => read != null);
-			Assert.Equal(RwProtocolResult.RwProtocol_OK, read.Result);
-			Assert.Equal(0x0102030405, read.TransponderID);
+			PumpUntil(() => reads.Count == 1);
+			Assert.Equal(RwProtocolResult.RwProtocol_OK, reads[0].Result);
+			Assert.Equal(0x0102030405, reads[0].TransponderID);
 
 			fs.AsyncSetRelaisLed(ModulRelaisLedType.LedRed);
 			PumpUntil(() => set != null);
 			Assert.Equal(RwProtocolResult.RwProtocol_OK, set.Result);
 			fs.SyncGetModulStatus(out status);
 			Assert.Equal(ModulStatusType.LedRed | ModulStatusType.IsTransponder, status);
+
+			// bytes after the answer: the answer, then UnexpectedChar
+			modul.TrailingBytes = new byte[] { 0x2A };
+			fs.AsyncReadTransponderData();
+			PumpUntil(() => reads.Count == 3);
+			Assert.Equal(RwProtocolResult.RwProtocol_OK, reads[1].Result);
+			Assert.Equal(0x0102030405, reads[1].TransponderID);
+			Assert.Equal(RwProtocolResult.RwProtocol_UnexpectedChar, reads[2].Result);
 		}
 
 		[Fact]

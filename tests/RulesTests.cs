@@ -18,6 +18,11 @@ namespace IxleRia.Communicate.Tests
 			Assert.True(LedRed);
 			Assert.False(Relais);
 
+			RwProtocol.PackTransponder(0x123456789A, false, true, TrData, 0);
+			RwProtocol.UnpackTransponder(TrData, 0, Relais: out Relais, LedRed: out LedRed);
+			Assert.True(Relais);
+			Assert.False(LedRed);
+
 			TrData[0] ^= 0x80;
 			RwProtocolException ex = Assert.Throws<RwProtocolException>(() => RwProtocol.UnpackTransponder(TrData, 0));
 			Assert.Equal(RwProtocolResult.RwProtocol_TrDataParity, ex.RS485Result);
@@ -25,6 +30,9 @@ namespace IxleRia.Communicate.Tests
 			RwProtocol.PackTransponder(-1, TrData, 0);
 			Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, TrData);
 			Assert.Equal(-1, RwProtocol.UnpackTransponder(TrData, 0));
+			byte[] Slots = new byte[8];
+			RwProtocol.PackTransponder(-1, Slots, 1);
+			Assert.Equal(-1, RwProtocol.UnpackTransponder(Slots, 1));
 
 			Assert.Throws<ArgumentOutOfRangeException>(() => RwProtocol.PackTransponder(-2, TrData, 0));
 			Assert.Throws<ArgumentOutOfRangeException>(() => RwProtocol.PackTransponder(0x10000000000, TrData, 0));

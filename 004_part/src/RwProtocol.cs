@@ -375,9 +375,9 @@ namespace IxleRia.Communicate
         private System.Windows.Forms.Timer OnRecTimer;
 
         /// <summary>
-        /// Daten des OnRecTimers (nachgelagertes Event nach Empfang)
+        /// Daten des OnRecTimers (nachgelagerte Events nach Empfang, der Reihe nach)
         /// </summary>
-        private EventArgsRwProtocolReceive OnRecEvents;
+        private System.Collections.Generic.Queue<EventArgsRwProtocolReceive> OnRecEvents=new System.Collections.Generic.Queue<EventArgsRwProtocolReceive>();
         private System.Windows.Forms.Timer OnOfflineTimer;
 
         /// <summary>
@@ -385,9 +385,10 @@ namespace IxleRia.Communicate
         /// </summary>
         private void OnRecTimer_Tick(object sender, EventArgs e)
         {
-            OnRecTimer.Enabled=false;
+            EventArgsRwProtocolReceive OnRecEvent=OnRecEvents.Dequeue();
+            OnRecTimer.Enabled=OnRecEvents.Count>0;
 
-            if(OnRecEvents.Result == RwProtocolResult.RwProtocol_OK && OnOfflineTimer.Enabled)
+            if(OnRecEvent.Result == RwProtocolResult.RwProtocol_OK && OnOfflineTimer.Enabled)
             {
                 OnOfflineTimer.Enabled=false;
                 OnOfflineTimer.Enabled=true;
@@ -395,7 +396,7 @@ namespace IxleRia.Communicate
             
             if(RecData!=null)
             {
-                RecData(this, OnRecEvents);
+                RecData(this, OnRecEvent);
             }
 
         }
@@ -412,6 +413,10 @@ namespace IxleRia.Communicate
             }
             set
             {
+                if(fenviTor!=null)
+                {
+                    fenviTor.RecData-=new FenviTor.RecDataDelegate(FenviTor_RecData);
+                }
                 fenviTor=value;
                 if(fenviTor!=null)
                 {
@@ -431,7 +436,7 @@ namespace IxleRia.Communicate
         {
             if(RecData!=null)
             {
-                OnRecEvents=e;
+                OnRecEvents.Enqueue(e);
                 OnRecTimer.Enabled=true;
             }
         }
@@ -971,7 +976,9 @@ namespace IxleRia.Communicate
             }
 
 
-            if (ByteArray.Compare(PackedData,NoTransponder))
+            byte[] Slot=null;
+            ByteArray.Copy(PackedData,StartIndex,ref Slot,0,7);
+            if (ByteArray.Compare(Slot,NoTransponder))
                 return -1; //Kein Transponder - This is for empty Buffdata, e.g. available Lists
 
             do 
@@ -1033,10 +1040,10 @@ namespace IxleRia.Communicate
         /// </summary>
         /// <param name="PackedData">Das Byte-Array, welches aus einem Transponderhistory.Data[] stammt</param>
         /// <param name="StartIndex">Der Index an dem die Transponderinformationen beginnen</param>
-        /// <param name="Relais">Bit-Transponderrelais</param>
         /// <param name="LedRed">Bit-TransponderLed</param>
+        /// <param name="Relais">Bit-Transponderrelais</param>
         /// <returns>-1 bei keinem Transponder, >=0 -> Transponder-ID</returns>
-        public static long UnpackTransponder(byte[] PackedData,int StartIndex,out bool Relais, out bool LedRed)
+        public static long UnpackTransponder(byte[] PackedData,int StartIndex,out bool LedRed, out bool Relais)
         { // überladene Funktion mit Bool-Zugriff auf Relais und LedRed
 
             if(PackedData.Length<7+StartIndex)
@@ -1045,8 +1052,8 @@ namespace IxleRia.Communicate
             }
 
 
-            Relais=(PackedData[6+StartIndex] & 0x02)==0x02;
-            LedRed=(PackedData[6+StartIndex] & 0x01)==0x01;
+            Relais=(PackedData[6+StartIndex] & 0x01)==0x01;
+            LedRed=(PackedData[6+StartIndex] & 0x02)==0x02;
             return UnpackTransponder(PackedData,StartIndex);
         }
 

@@ -19,6 +19,11 @@ namespace IxleRia.Communicate
 		/// </summary>
 		public long Transponder = -1;
 
+		/// <summary>
+		/// bytes that follow every answer on the line (a second answer, noise)
+		/// </summary>
+		public byte[] TrailingBytes = new byte[0];
+
 		// relay and LED bits last set by 0x81
 		private byte RelaisLed = 0;
 
@@ -66,7 +71,8 @@ namespace IxleRia.Communicate
 		private void Receive(byte[] Line)
 		{
 			Line.CopyTo(RecBuffer, BufferedBytes);
-			BufferedBytes += Line.Length;
+			TrailingBytes.CopyTo(RecBuffer, BufferedBytes + Line.Length);
+			BufferedBytes += Line.Length + TrailingBytes.Length;
 		}
 
 		/// <summary>
