@@ -69,6 +69,7 @@ namespace IxleRia.Communicate {
                 return Port;
             }
             set {
+                if(Port!=null) Port.DataReceived-=new SerialDataReceivedEventHandler(Port_DataReceived);
                 Port=value;
                 if(Port!=null) {
                     Port.ReadTimeout=0;
@@ -152,7 +153,7 @@ namespace IxleRia.Communicate {
                 }
                 do {
                     if((BytesToRead=Port.BytesToRead)>0) {
-                        Port.Read(RecBuffer,BufferedBytes,BytesToRead);
+                        BytesToRead=Port.Read(RecBuffer,BufferedBytes,BytesToRead);
                         BufferedBytes+=BytesToRead;
                         if(RecDataReady()) break;
                     }
@@ -180,7 +181,7 @@ namespace IxleRia.Communicate {
                 
                     while((BytesToRead=Port.BytesToRead)>0) {
                         try {
-                            Port.Read(RecBuffer,BufferedBytes,BytesToRead);
+                            BytesToRead=Port.Read(RecBuffer,BufferedBytes,BytesToRead);
                             BufferedBytes+=BytesToRead;
                         }
                         catch(System.TimeoutException te) {
