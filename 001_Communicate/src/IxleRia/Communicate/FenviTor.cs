@@ -756,18 +756,18 @@ namespace IxleRia.Communicate
 
         protected void OnRecData(EventArgsRecData e)
         {
-            RecDataDelegate handler = myEvent;
-            if (handler != null) 
+            RecDataDelegate Handler = myEvent;
+            if (Handler != null) 
             {
             	if (Parent == null) throw new NullReferenceException("Property FenviTor.Parent must be set to a valid Control running in the main task (e.g. a form)");
             	
 				if (Parent.InvokeRequired) 
 				{
 					SleepMutex.WaitOne();
-					try { Parent.Invoke(handler, new Object[]{this, e}); }
+					try { Parent.Invoke(Handler, new Object[]{this, e}); }
 					finally { SleepMutex.ReleaseMutex(); }
 				}
-                else handler(this,e);
+                else Handler(this,e);
             }
         }
 
