@@ -943,7 +943,7 @@ namespace IxleRia.Communicate
 		void RwFS00x7_RecData(object sender, EventArgsRwProtocolReceive e)
 		{
 			// Set Relais LED
-			if(e.Command == 0x81)
+			if(e.Command == (byte) RwProtocol.RwCommandEnum.set_relais_led)
 				if(this.SetRelaisLedDelegateEvent != null)
 				{
 					EventArgsRwFS00x7 _e = new EventArgsRwFS00x7();
@@ -955,7 +955,7 @@ namespace IxleRia.Communicate
 				}
 
 			// Read Transponder Data
-			if(e.Command == 0x88)
+			if(e.Command == (byte) RwProtocol.RwCommandEnum.read_transponder)
 				if(this.ReadTransponderDataDelegateEvent != null)
 				{
 					EventArgsRwFS00x7_ReadTransponderData _e
@@ -968,7 +968,7 @@ namespace IxleRia.Communicate
 
 					_e.TransponderID = 0;
 
-					if(e.Result == 0)
+					if(e.Result == RwProtocolResult.RwProtocol_OK)
 					{
 						try
 						{
