@@ -72,8 +72,6 @@ namespace IxleRia.Communicate
 		// ----------------------------------------------------
 		public UInt16 Connect(string PhysicalAddress, UInt16 ModulAddress, bool AllowConnectIfRelais)
 		{
-			string _PhysicalAddress = "";
-			UInt16 _ModulAddress = 0;
 			byte ModulVersion;
 			byte ModulType;
 			ModulStatusType ModulStatus;
@@ -102,14 +100,10 @@ namespace IxleRia.Communicate
 			ActualPhysicalAddress = PhysicalAddress;
 			ActualModulAddress = ModulAddress;
 
-			// Transfer Values
-			_PhysicalAddress = PhysicalAddress;
-			_ModulAddress = ModulAddress;
-
 			// Make Configuration
 			configuration = new ModulConfiguration(
-				_PhysicalAddress,
-				_ModulAddress,
+				PhysicalAddress,
+				ModulAddress,
 				ModulVersion,
 				ModulType,
 				ModulStatus,
