@@ -722,7 +722,7 @@ namespace IxleRia.Communicate
         /// <param name="msTimeoutValue">Timeout-Wert für Empfangsüberwachung Kommunikation (tritt nur auf falls Peripherie ausgesteckt oder defekt ist)</param>
         public virtual void SendCommandSync(out byte[] RecData, string PhysicalAddress, ushort ModulAddress, byte Length, byte Command, byte[] Data, int msTimeoutValue)
         {
-            byte[] SendData,rBuff=default(byte[]);
+            byte[] SendData,rBuff=null;
             byte[] Overhead=null;
             bool RetVal;
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -1332,10 +1332,10 @@ namespace IxleRia.Communicate
 
             for(int i=4;i>0;i--)
             {
-                Retval+=(uint)(Data[i+DataStartIndex]);
+                Retval+=Data[i+DataStartIndex];
                 Retval<<=8;
             }
-            Retval+=(uint)(Data[DataStartIndex]);
+            Retval+=Data[DataStartIndex];
 
             return Retval;
         }
