@@ -37,21 +37,21 @@ namespace IxleRia.Communicate
         public Control Parent;
 
 	    public delegate void RecDataDelegate(object sender, EventArgsRecData e);
-	    private event RecDataDelegate myEvent;
+	    private event RecDataDelegate recDataEvent;
 	    public event RecDataDelegate RecData
 	    {
 	        add
 	        {
 	            lock (this)
 	            {
-	                myEvent += value;
+	                recDataEvent += value;
 	            }
 	        }
 	        remove
 	        {
 	            lock (this)
 	            {
-	                myEvent -= value;
+	                recDataEvent -= value;
 	            }
 	        }
 	    }
@@ -756,7 +756,7 @@ namespace IxleRia.Communicate
 
         protected void OnRecData(EventArgsRecData e)
         {
-            RecDataDelegate Handler = myEvent;
+            RecDataDelegate Handler = recDataEvent;
             if (Handler != null) 
             {
             	if (Parent == null) throw new NullReferenceException("Property FenviTor.Parent must be set to a valid Control running in the main task (e.g. a form)");
@@ -778,9 +778,9 @@ namespace IxleRia.Communicate
         /// <returns>true if bytes from buffer at pos are equal to the content of EndBytes</returns>
         private bool TriggerBytesHits(int pos)
         {
-            for (int EndBytesIndex = pos; EndBytesIndex < (pos + EndBytes.Length - 1); EndBytesIndex++)
+            for (int RecBufferIndex = pos; RecBufferIndex < (pos + EndBytes.Length - 1); RecBufferIndex++)
             {
-                if (RecBuffer[EndBytesIndex] != EndBytes[EndBytesIndex - pos + 1]) return false;
+                if (RecBuffer[RecBufferIndex] != EndBytes[RecBufferIndex - pos + 1]) return false;
             }
             return true;
         }
